@@ -59,8 +59,8 @@ namespace PhotoViewerEnabler.global
                 int.TryParse(Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion", "CurrentBuildNumber", "-1").ToString(),out int intBuildNumber);
                 Info.Build = intBuildNumber;
 
-                // Without a compatibility manifest, Windows 8.1 and later report 6.2 here, so they
-                // map to 4.
+                // app.manifest declares Windows 8.1 and 10, so they report their own version here
+                // rather than 6.2.
                 int majorVersion = Environment.OSVersion.Version.Major;
                 int minorVersion = Environment.OSVersion.Version.Minor;
 

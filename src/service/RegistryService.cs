@@ -139,9 +139,8 @@ namespace PhotoViewerEnabler.service
                     // "SOFTWARE\\X" has only two, so it is silently left alone.
                     if (splitted.Length > 2)
                     {
-                        // Replace removes every "\\" + last segment, so the parent path is wrong
-                        // if that segment's name also appears earlier in the path.
-                        var parentRegPath = regPath.Replace("\\" + splitted[splitted.Length - 1], "");
+                        // Only the last "\\" and the segment after it are cut.
+                        var parentRegPath = regPath.Substring(0, regPath.LastIndexOf('\\'));
                         var parentKey = regKeyRootBranch.OpenSubKey(parentRegPath, true);
                         // A missing parent is skipped, and false suppresses the error for a
                         // missing subkey.
@@ -356,9 +355,8 @@ namespace PhotoViewerEnabler.service
                 if (regKeyRootBranch != null)
                 {
                     // With an empty value name the path ends in "\\", so one character is removed.
-                    // Otherwise Replace removes every "\\" + valueName, which also alters the path
-                    // if a key segment has the same name.
-                    var subKeyPath = string.IsNullOrEmpty(valueName) ? regPath.Remove(regPath.Length - 1) : regPath.Replace("\\" + valueName, "");
+                    // Otherwise only the trailing "\\" + valueName is removed.
+                    var subKeyPath = string.IsNullOrEmpty(valueName) ? regPath.Remove(regPath.Length - 1) : regPath.Remove(regPath.Length - valueName.Length - 1);
                     if (RegistryValueExists(keyName, valueName))
                     {
                         return regKeyRootBranch.OpenSubKey(subKeyPath).GetValue(valueName, defaultValue, RegistryValueOptions.DoNotExpandEnvironmentNames);
@@ -403,8 +401,7 @@ namespace PhotoViewerEnabler.service
                 //if value or key does exist
                 if (regVal != null)
                 {
-                    // Checks for "existing", while SetRegistrySetting uses the marker "exists".
-                    if (regVal.ToString() != 99.ToString(CultureInfo.InvariantCulture) && regValEnabled.ToString() == "existing")
+                    if (regVal.ToString() != 99.ToString(CultureInfo.InvariantCulture) && regValEnabled.ToString() == "exists")
                     {
                         isNoChange = true;
                     }
@@ -436,9 +433,7 @@ namespace PhotoViewerEnabler.service
                         {
                             isEqualTo = false;
                         }
-                        // If the stored bytes are longer than the setting bytes, this indexes past
-                        // bytesFromSetting and throws, and the method then returns false.
-                        for (int i = 0; i < bytesFromRegistry.Length; i++)
+                        for (int i = 0; i < Math.Min(bytesFromRegistry.Length, bytesFromSetting.Length); i++)
                         {
                             if (bytesFromRegistry[i] != bytesFromSetting[i])
                             {
@@ -463,7 +458,7 @@ namespace PhotoViewerEnabler.service
                 }
 
                 //setting is disabled
-                else if (regVal != null && regVal.ToString() != (string) regValDisabled)
+                else if (regVal != null && regVal.ToString() != 99.ToString(CultureInfo.InvariantCulture) && regVal.ToString() != (string) regValDisabled)
                 {
                     result = null;
                 }
