@@ -354,9 +354,9 @@ namespace PhotoViewerEnabler.service
                 GetRegPathWithoutKeyRootBranch(ref regKeyRootBranch, ref regPath, keyName + "\\" + valueName);
                 if (regKeyRootBranch != null)
                 {
-                    // With an empty value name the path ends in "\\", so one character is removed.
-                    // Otherwise only the trailing "\\" + valueName is removed.
-                    var subKeyPath = string.IsNullOrEmpty(valueName) ? regPath.Remove(regPath.Length - 1) : regPath.Remove(regPath.Length - valueName.Length - 1);
+                    // Only the trailing "\\" + valueName appended above is removed; with an empty
+                    // value name that is the "\\" alone.
+                    var subKeyPath = regPath.Remove(regPath.Length - ("\\" + valueName).Length);
                     if (RegistryValueExists(keyName, valueName))
                     {
                         return regKeyRootBranch.OpenSubKey(subKeyPath).GetValue(valueName, defaultValue, RegistryValueOptions.DoNotExpandEnvironmentNames);
