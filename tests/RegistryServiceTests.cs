@@ -64,8 +64,9 @@ namespace PhotoViewerEnabler.Tests
         {
             Registry.SetValue(TestKey + "\\Clear", "a", "1");
             Registry.SetValue(TestKey + "\\Clear", "b", "2");
-            var clear = Setting(TestKey + "\\Clear", "a", RegistryValueType.String, "1", "removedAllValues");
-            _registryService.SetRegistrySetting(ref clear, true);
+            var clear = Setting(TestKey + "\\Clear", "a", RegistryValueType.String, "removedAllValues", "1");
+            _registryService.SetRegistrySetting(ref clear, false);
+            Assert.True(IsEnabled(clear));
             using (var key = Registry.CurrentUser.OpenSubKey(TestPath + "\\Clear"))
             {
                 Assert.Empty(key.GetValueNames());
@@ -73,8 +74,9 @@ namespace PhotoViewerEnabler.Tests
 
             Registry.SetValue(TestKey + "\\Test", "keep", "1");
             Registry.SetValue(TestKey + "\\Test\\Test", "gone", "1");
-            var removeKey = Setting(TestKey + "\\Test\\Test", "gone", RegistryValueType.String, "1", "removedKey");
-            _registryService.SetRegistrySetting(ref removeKey, true);
+            var removeKey = Setting(TestKey + "\\Test\\Test", "gone", RegistryValueType.String, "removedKey", "1");
+            _registryService.SetRegistrySetting(ref removeKey, false);
+            Assert.True(IsEnabled(removeKey));
             Assert.Null(Registry.CurrentUser.OpenSubKey(TestPath + "\\Test\\Test"));
             Assert.Equal("1", Registry.GetValue(TestKey + "\\Test", "keep", null));
 
@@ -90,7 +92,8 @@ namespace PhotoViewerEnabler.Tests
         [Theory]
         [InlineData(RegistryValueType.DWord, "7", RegistryValueKind.DWord)]
         [InlineData(RegistryValueType.QWord, "7", RegistryValueKind.QWord)]
-        [InlineData(RegistryValueType.Binary, "7", RegistryValueKind.Binary)]
+        [InlineData(RegistryValueType.Binary, "10", RegistryValueKind.Binary)]
+        [InlineData(RegistryValueType.MultiString, "a", RegistryValueKind.MultiString)]
         [InlineData(RegistryValueType.ExpandString, "%PATH%\\x", RegistryValueKind.ExpandString)]
         public void WritesEachKindAndReadsItBackAsEnabled(RegistryValueType valueType, string data, RegistryValueKind kind)
         {

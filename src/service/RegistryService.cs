@@ -111,6 +111,7 @@ namespace PhotoViewerEnabler.service
                     GetRegPathWithoutKeyRootBranch(ref regKeyRootBranch, ref regPath, key);
                     var ret = regKeyRootBranch.OpenSubKey(regPath, true);
                     ret.DeleteValue(value, false);
+                    ret.Close();
                     regKeyRootBranch.Close();
                 }
             }
@@ -145,6 +146,7 @@ namespace PhotoViewerEnabler.service
                         // A missing parent is skipped, and false suppresses the error for a
                         // missing subkey.
                         parentKey?.DeleteSubKeyTree(splitted[splitted.Length - 1], false);
+                        parentKey?.Close();
                     }
                     regKeyRootBranch.Close();
                 }
@@ -275,7 +277,7 @@ namespace PhotoViewerEnabler.service
                             Registry.SetValue(registrySetting.RegistryKey, registrySetting.RegistryValue, regValData, RegistryValueKind.ExpandString);
                             break;
                         case RegistryValueType.MultiString:
-                            Registry.SetValue(registrySetting.RegistryKey, registrySetting.RegistryValue, regValData, RegistryValueKind.MultiString);
+                            Registry.SetValue(registrySetting.RegistryKey, registrySetting.RegistryValue, new[] { regValData }, RegistryValueKind.MultiString);
                             break;
                         case RegistryValueType.QWord:
                             Registry.SetValue(registrySetting.RegistryKey, registrySetting.RegistryValue, regValData, RegistryValueKind.QWord);
@@ -307,7 +309,7 @@ namespace PhotoViewerEnabler.service
                                     Registry.SetValue(hkcuKey, registrySetting.RegistryValue, regValData, RegistryValueKind.ExpandString);
                                     break;
                                 case RegistryValueType.MultiString:
-                                    Registry.SetValue(hkcuKey, registrySetting.RegistryValue, regValData, RegistryValueKind.MultiString);
+                                    Registry.SetValue(hkcuKey, registrySetting.RegistryValue, new[] { regValData }, RegistryValueKind.MultiString);
                                     break;
                                 case RegistryValueType.QWord:
                                     Registry.SetValue(hkcuKey, registrySetting.RegistryValue, regValData, RegistryValueKind.QWord);
@@ -359,7 +361,10 @@ namespace PhotoViewerEnabler.service
                     var subKeyPath = regPath.Remove(regPath.Length - ("\\" + valueName).Length);
                     if (RegistryValueExists(keyName, valueName))
                     {
-                        return regKeyRootBranch.OpenSubKey(subKeyPath).GetValue(valueName, defaultValue, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                        using (var subKey = regKeyRootBranch.OpenSubKey(subKeyPath))
+                        {
+                            return subKey.GetValue(valueName, defaultValue, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                        }
                     }
                     return defaultValue;
                 }
@@ -388,11 +393,16 @@ namespace PhotoViewerEnabler.service
 
                 //get current value
                 object regVal = GetUnExpandedRegistryValue(regKey, regValue, 99);
+                // MultiString data is compared as stored, its strings joined by the NUL between them.
+                if (regVal is string[] multiString)
+                {
+                    regVal = string.Join("\0", multiString);
+                }
 
                 //if value or key doesn't exist
                 if (regVal == null || regVal.ToString() == 99.ToString(CultureInfo.InvariantCulture))
                 {
-                    if (regValEnabled.ToString() == "removed")
+                    if (regValEnabled.ToString() == "removed" || regValEnabled.ToString() == "removedAllValues" || regValEnabled.ToString() == "removedKey")
                     {
                         isRemove = true;
                     }
@@ -424,11 +434,8 @@ namespace PhotoViewerEnabler.service
                     {
                         isEqualTo = true;
                         byte[] bytesFromRegistry = (byte[])regVal;
-                        byte[] bytesFromSetting = new byte[regValEnabled.ToString().Length];
-                        for (int i = 0; i < regValEnabled.ToString().Length; i++)
-                        {
-                            bytesFromSetting[i] = Convert.ToByte(regValEnabled.ToString().Substring(i, 1), CultureInfo.InvariantCulture);
-                        }
+                        // One byte parsed from the whole text, as SetRegistrySetting writes it.
+                        byte[] bytesFromSetting = { Convert.ToByte(regValEnabled.ToString(), CultureInfo.InvariantCulture) };
                         if(bytesFromRegistry.Length != bytesFromSetting.Length)
                         {
                             isEqualTo = false;
