@@ -78,14 +78,14 @@ namespace PhotoViewerEnabler.service
                 GetRegPathWithoutKeyRootBranch(ref regKeyRootBranch, ref regPath, key);
                 if (regKeyRootBranch != null)
                 {
-                    using (var ret = regKeyRootBranch.OpenSubKey(regPath, true))
+                    using (var subKey = regKeyRootBranch.OpenSubKey(regPath, true))
                     {
-                        foreach (var value in ret.GetValueNames())
+                        foreach (var value in subKey.GetValueNames())
                         {
                             // False means a value that is already gone does not raise an error.
-                            ret.DeleteValue(value, false);
+                            subKey.DeleteValue(value, false);
                         }
-                        ret.Close();
+                        subKey.Close();
                     }
                 }
             }
@@ -109,9 +109,9 @@ namespace PhotoViewerEnabler.service
                     RegistryKey regKeyRootBranch = null;
                     string regPath = null;
                     GetRegPathWithoutKeyRootBranch(ref regKeyRootBranch, ref regPath, key);
-                    var ret = regKeyRootBranch.OpenSubKey(regPath, true);
-                    ret.DeleteValue(value, false);
-                    ret.Close();
+                    var subKey = regKeyRootBranch.OpenSubKey(regPath, true);
+                    subKey.DeleteValue(value, false);
+                    subKey.Close();
                     regKeyRootBranch.Close();
                 }
             }
