@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using System;
 using System.Globalization;
-using PhotoViewerEnabler;
 
 namespace PhotoViewerEnabler.service
 {
@@ -264,7 +263,7 @@ namespace PhotoViewerEnabler.service
                         case RegistryValueType.Binary:
                             // Binary data is one byte parsed from decimal text, so it must be "0"
                             // to "255"; "300" throws an OverflowException.
-                            byte[] bytesBinary = { (Convert.ToByte(regValData, CultureInfo.InvariantCulture)) };
+                            byte[] bytesBinary = { Convert.ToByte(regValData, CultureInfo.InvariantCulture) };
                             Registry.SetValue(registrySetting.RegistryKey, registrySetting.RegistryValue, bytesBinary, RegistryValueKind.Binary);
                             break;
                         case RegistryValueType.DWord:
@@ -299,7 +298,7 @@ namespace PhotoViewerEnabler.service
                             switch (registrySetting.ValueType)
                             {
                                 case RegistryValueType.Binary:
-                                    byte[] bytesBinary = { (Convert.ToByte(regValData, CultureInfo.InvariantCulture)) };
+                                    byte[] bytesBinary = { Convert.ToByte(regValData, CultureInfo.InvariantCulture) };
                                     Registry.SetValue(hkcuKey, registrySetting.RegistryValue, bytesBinary, RegistryValueKind.Binary);
                                     break;
                                 case RegistryValueType.DWord:
